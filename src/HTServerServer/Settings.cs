@@ -102,7 +102,7 @@ namespace HTServerServer
                 INPUT_DIRECTORY = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HTServer\\In");
                 if (INPUT_DIRECTORY.Length == 0) { INPUT_DIRECTORY = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HTServer\\In"); }
 
-                TMP_DIRECTORY = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HTServer\\In");
+                TMP_DIRECTORY = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HTServer\\Tmp");
                 if (TMP_DIRECTORY.Length == 0) { TMP_DIRECTORY = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HTServer\\Tmp"); }
             }
         }
