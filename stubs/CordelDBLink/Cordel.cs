@@ -44,6 +44,7 @@ namespace CordelDBLink
             string path = OpenPath();
             StringBuilder ordreRader = new StringBuilder();
             StringBuilder linjeRader = new StringBuilder();
+            List<int> lagret = new List<int>();
             int nesteNr = NesteOrdreNr(path);
             foreach (var pair in ordrer)
             {
@@ -57,10 +58,11 @@ namespace CordelDBLink
                     linjeRader.AppendLine(Row(ordreNr, item.PostType, item.VareNr, item.Beskrivelse, item.Antall, item.Pris,
                         item.Selvkost, item.LagerId, item.PunktNr, item.Dato, item.KundeLinjeRef));
                 }
-                Log(string.Format("Cordel: Ordre {0} lagret med {1} linjer.", ordreNr, pair.Value.Count));
+                lagret.Add(ordreNr);
             }
             Append(path, "Ordre.txt", ordreRader);
             Append(path, "Linje.txt", linjeRader);
+            Log("Cordel: Lagret ordre " + string.Join(", ", lagret));
         }
 
         public static void SaveNotatLinjerToDb(Dictionary<HtermOrdre, List<HtermItem>> ordrer, HtermImport import)
@@ -73,9 +75,9 @@ namespace CordelDBLink
                 {
                     notatRader.AppendLine(Row(pair.Key.OrdreNr, item.Beskrivelse));
                 }
-                Log(string.Format("Cordel: {0} notatlinjer lagret på ordre {1}.", pair.Value.Count, pair.Key.OrdreNr));
             }
             Append(path, "Notat.txt", notatRader);
+            Log("Cordel: Lagret notatlinjer på ordre " + string.Join(", ", ordrer.Keys.Select(o => o.OrdreNr)));
         }
 
         private static string OpenPath()
@@ -101,7 +103,7 @@ namespace CordelDBLink
 
         private static string Row(params object[] values)
         {
-            return string.Join(";", values.Select(v => v is DateTime ? ((DateTime)v).ToString("yyyy-MM-dd HH:mm:ss")
+            return string.Join(";", values.Select(v => v is DateTime ? ((DateTime)v).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
                 : Convert.ToString(v, CultureInfo.InvariantCulture)));
         }
 
