@@ -12,11 +12,11 @@ namespace HTServer.Tests
 {
     /// <summary>
     /// Runs the service once for all tests, with its settings in a registry, its Cordel database
-    /// and its folders under a new temporary folder, and an HTTP address that the tests fill.
+    /// and its folders in the test's output folder, and an HTTP address that the tests fill.
     /// </summary>
     public class ServiceFixture : IDisposable
     {
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "htserver-tests-" + Guid.NewGuid().ToString("N"));
+        public readonly string Root = Path.Combine(Path.GetDirectoryName(typeof(ServiceFixture).Assembly.Location), "service");
         public readonly int Port = FreePort();
         public readonly Server Server = new Server();
         public byte[] HttpAnswer = new byte[0];
@@ -24,6 +24,10 @@ namespace HTServer.Tests
 
         public ServiceFixture()
         {
+            if (Directory.Exists(Root))
+            {
+                Directory.Delete(Root, true);
+            }
             Directory.CreateDirectory(Db);
             Directory.CreateDirectory(Path.Combine(Root, "Logs"));
             Directory.CreateDirectory(Watch);
