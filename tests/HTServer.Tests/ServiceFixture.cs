@@ -76,14 +76,14 @@ namespace HTServer.Tests
         public void Start()
         {
             Server.Run();
-            WaitFor(() => Listens());
+            WaitFor(() => Listens(Port));
         }
 
-        public bool Listens()
+        public static bool Listens(int port)
         {
             try
             {
-                new TcpClient("127.0.0.1", Port).Close();
+                new TcpClient("127.0.0.1", port).Close();
                 return true;
             }
             catch (SocketException)

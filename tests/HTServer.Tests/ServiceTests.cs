@@ -40,7 +40,7 @@ namespace HTServer.Tests
         public void ServiceStartsListensAndClosesListenerAndDatabaseOnStop()
         {
             Assert.Contains("Cordeldatabasen åpnet og klar til bruk.", service.Log);
-            Assert.True(service.Listens());
+            Assert.True(ServiceFixture.Listens(service.Port));
 
             service.Server.Stop();
             ServiceFixture.WaitFor(() =>
@@ -55,7 +55,7 @@ namespace HTServer.Tests
                     return true;
                 }
             });
-            Assert.False(service.Listens());
+            Assert.False(ServiceFixture.Listens(service.Port));
 
             // Stop leaves the HTTP watcher of the first start polling, so the second start goes without one.
             service.SetSetting("UseHttpWatcher", 0);
@@ -186,18 +186,7 @@ namespace HTServer.Tests
             start.RedirectStandardError = true;
             Process ftp = Process.Start(start);
             ftp.BeginErrorReadLine();
-            ServiceFixture.WaitFor(() =>
-            {
-                try
-                {
-                    new TcpClient("127.0.0.1", port).Close();
-                    return true;
-                }
-                catch (SocketException)
-                {
-                    return false;
-                }
-            });
+            ServiceFixture.WaitFor(() => ServiceFixture.Listens(port));
             return ftp;
         }
 
