@@ -25,7 +25,7 @@ namespace HTServer
         {
             Settings.logger.Write("Forsøker å åpne Cordel-database.", Logging.Logger.LogLevelDebug);
             // The listener is only started when OpenDB returns 0; on any other result nothing is
-            // listened on and the method returns after logging.
+            // listened on and the method returns after logging and signalling cordelDbOpen.
             if (Cordel.OpenDB(Settings.CORDEL_PATH) == 0)
             {
                 // Signalled before the listener exists, so a waiter on cordelDbOpen may run while
@@ -76,6 +76,7 @@ namespace HTServer
             else
             {
                 Settings.logger.Write("Feil ved åpning av Cordel-database.", Logging.Logger.LogLevelError);
+                Server.cordelDbOpen.Set();                      //Server.cs skal ikke vente på en database som ikke åpnes.
             }
         }
 
@@ -101,18 +102,24 @@ namespace HTServer
 
             //Neste tilkoblingsforsøk installeres her og 
             //asynk mottak av kall fra port står og venter ved TCP-lytteren:
-            ServerLytter.BeginAcceptTcpClient(TilkoblingsHandler, null);
+            try
+            {
+                ServerLytter.BeginAcceptTcpClient(TilkoblingsHandler, null);
+            }
+            catch (InvalidOperationException)
+            {
+                lClient.Close();                                            //Lytteren ble stoppet etter tilkoblingen.
+                return;
+            }
 
             //Her er tilkobling koblet ok!
             if (lClient != null)
             {
                 // Callbacks can run on several pool threads at once, so the counter is bumped
                 // atomically.
-                Interlocked.Increment(ref KlientNr);
-                // KlientNr is read again after the increment, so two concurrent callbacks may
-                // build the same name.
+                int nr = Interlocked.Increment(ref KlientNr);
                 new KlientHandler(lClient
-                    , "PAKKSEDDEL" + KlientNr.ToString()
+                    , "PAKKSEDDEL" + nr.ToString()
                     , Settings.CORDEL_PATH
                     , Settings.SERVER_BUFFERSIZE
                     , null);

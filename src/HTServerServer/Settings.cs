@@ -75,7 +75,7 @@ namespace HTServerServer
 
                 FTP_DOWNLOAD_HOST = (string)settings.GetValue("FtpDownloadHost", "");
                 FTP_DOWNLOAD_PORT = 21;
-                Int32.TryParse((string)settings.GetValue("FtpDownloadPort", "21"), out FTP_DOWNLOAD_PORT);
+                Int32.TryParse(settings.GetValue("FtpDownloadPort", "21").ToString(), out FTP_DOWNLOAD_PORT);
                 FTP_DOWNLOAD_REMOTEDIR = (string)settings.GetValue("FtpDownloadRemoteDir", "");
 
                 USE_FOLDER_WATCHER = (int)settings.GetValue("UseFolderWatcher", 0);

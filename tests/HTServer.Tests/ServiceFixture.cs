@@ -56,7 +56,17 @@ namespace HTServer.Tests
 
         public string Db { get { return Path.Combine(Root, "Cordel"); } }
         public string Watch { get { return Path.Combine(Root, "Watch"); } }
-        public string Log { get { return File.ReadAllText(Path.Combine(Root, "Logs", "HtermLog.txt")); } }
+        public string Log
+        {
+            get
+            {
+                // Shared for writing, so that the service can log while a test reads.
+                using (StreamReader reader = new StreamReader(new FileStream(Path.Combine(Root, "Logs", "HtermLog.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+        }
 
         public string AppFolder(string name)
         {

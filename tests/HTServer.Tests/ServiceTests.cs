@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using CordelDBLink;
 using HTServerServer;
 using Xunit;
@@ -57,16 +59,24 @@ namespace HTServer.Tests
             });
             Assert.False(ServiceFixture.Listens(service.Port));
 
-            // Stop leaves the HTTP watcher of the first start polling, so the second start goes without one.
+            // Stop leaves the HTTP watcher of the first start polling, so the next starts go without one.
             service.SetSetting("UseHttpWatcher", 0);
+            // A database that can't be opened is logged, and the watchers start all the same.
+            service.SetSetting("CordelPath", service.Db + "-mangler");
+            Task.Run(() => service.Server.Run());
+            ServiceFixture.WaitFor(() => Regex.IsMatch(service.Log, "Feil ved åpning av Cordel-database.*FolderWatcher: Overvåker", RegexOptions.Singleline));
+            service.Server.Stop();
+            service.SetSetting("CordelPath", service.Db);
+            // A port stored as a number is read as well as one stored as text.
+            service.SetSetting("FtpDownloadPort", 21);
             service.Start();
             service.SetSetting("UseHttpWatcher", 1);
         }
 
         [Fact]
-        public void TerminalFileIsStoredWithItsImportCodeAndPickupType()
+        public void TerminalFilesOfOneSessionAreStoredWithTheirImportCodeAndPickupType()
         {
-            string rows = service.NewRows(() => Send(Gof));
+            string rows = service.NewRows(() => Send(Gof, Gof513));
 
             Assert.Equal("512;3;0;;42;5;0;Uke 50\n513;3;0;;0;5;0;Uke 50\n"
                 + "512;0;ROR15;;2.5;0;0;1;7;2021-03-05 14:30:00;\n"
