@@ -21,6 +21,7 @@ namespace HTServer
         private byte[] buffer;
         private Boolean stopDataOverforing;
         private string EksportMappeSti;
+        private static object syncSaver = new object();
 
         #region "Comandoliste klient-server kommunikasjon"
         public class CommandoListe
@@ -82,6 +83,7 @@ namespace HTServer
                                     if (_commando == CommandoListe.CmdSendpakkseddel)
                                     {
                                         this.DataLengde = Int32.Parse(br.ReadString());
+                                        this.TotalBytesLest = 0;
                                         this.stopDataOverforing = false;
                                         Motta_Pakkseddel();
                                     }
@@ -103,6 +105,10 @@ namespace HTServer
                     }
                     catch (EndOfStreamException)
                     { }
+                    catch (FormatException ex)
+                    {
+                        Settings.logger.Write("KlientHandler: FormatException: " + ex.Message, Logger.LogLevelDebug);
+                    }
                     catch (SocketException ex)
                     {
                         Settings.logger.Write("KlientHandler: SocketException: " + ex.Message, Logger.LogLevelDebug);
@@ -132,10 +138,7 @@ namespace HTServer
 
         private void Motta_Pakkseddel()
         {
-            object syncSaver = new object();
-
-            using (NetworkStream wr = this.klient.GetStream())
-            using (BufferedStream bw = new BufferedStream(wr))
+            NetworkStream wr = this.klient.GetStream();
             {
                 Settings.logger.Write("KlientHandler: Mottar data.....", Logger.LogLevelDebug);
 
@@ -144,7 +147,7 @@ namespace HTServer
 
                     while (TotalBytesLest < DataLengde && stopDataOverforing == false)
                     {
-                        BytesLest = bw.Read(this.buffer, 0, this.buffer.Length);
+                        BytesLest = wr.Read(this.buffer, 0, Math.Min(this.buffer.Length, DataLengde - TotalBytesLest));
                         if (BytesLest == 0)
                         {
                             break;
@@ -271,6 +274,7 @@ namespace HTServer
                 FtpWebResponse listresponse = (FtpWebResponse)listrequest.GetResponse();
                 StreamReader sreader = new StreamReader(listresponse.GetResponseStream());
                 String dirlist = sreader.ReadToEnd();
+                listresponse.Close();
                 String[] dirs = dirlist.Split('\n');
                 int iterator = 0;
                 Boolean found = false;

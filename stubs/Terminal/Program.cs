@@ -20,21 +20,27 @@ namespace Terminal
             return svar == "CmdOK" ? 0 : 1;
         }
 
-        // Sends the file after CmdOK, then waits until the service has stored it and closed.
-        public static string Send(string host, int port, byte[] data)
+        // Sends the files and CmdKoblefra after CmdOK in one write, then waits until the service
+        // has stored them and closed.
+        public static string Send(string host, int port, params byte[][] files)
         {
             using (TcpClient client = new TcpClient(host, port))
             {
                 NetworkStream stream = client.GetStream();
-                BinaryWriter writer = new BinaryWriter(stream);
-                writer.Write("CmdKobletil");
+                new BinaryWriter(stream).Write("CmdKobletil");
                 string svar = new BinaryReader(stream).ReadString();
                 if (svar == "CmdOK")
                 {
-                    writer.Write("CmdSendPakkseddel");
-                    writer.Write(data.Length.ToString());
-                    writer.Write(data);
-                    writer.Flush();
+                    MemoryStream commands = new MemoryStream();
+                    BinaryWriter writer = new BinaryWriter(commands);
+                    foreach (byte[] data in files)
+                    {
+                        writer.Write("CmdSendPakkseddel");
+                        writer.Write(data.Length.ToString());
+                        writer.Write(data);
+                    }
+                    writer.Write("CmdKoblefra");
+                    stream.Write(commands.ToArray(), 0, (int)commands.Length);
                     while (stream.Read(new byte[1], 0, 1) > 0)
                     {
                     }

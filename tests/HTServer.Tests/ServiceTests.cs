@@ -18,8 +18,8 @@ namespace HTServer.Tests
     {
         private const string Gof = "0000\n3005\nUke 50\n"
             + "0001\n1000512\n100142\n10027\n10031\n100405.03.2114:30:00\n2000ROR15\n20012.5\n0002\n"
-            + "0001\n1000512\n10028\n2000BEND22\n20014\n0002\n"
-            + "0001\n1000513\n10021\n2000KRAN\n20011\n0002\n9999\n";
+            + "0001\n1000512\n10028\n2000BEND22\n20014\n0002\n9999\n";
+        private const string Gof513 = "0000\n3005\nUke 50\n0001\n1000513\n10021\n2000KRAN\n20011\n0002\n9999\n";
 
         private readonly ServiceFixture service;
 
@@ -28,9 +28,12 @@ namespace HTServer.Tests
             this.service = service;
         }
 
-        private void Send(string data)
+        private void Send(params string[] files)
         {
-            Assert.Equal("CmdOK", Terminal.Program.Send("127.0.0.1", service.Port, Encoding.UTF8.GetBytes(data)));
+            // The terminal waits for the service to close; a service that waits for more fails here.
+            Task<string> sending = Task.Run(() => Terminal.Program.Send("127.0.0.1", service.Port, files.Select(Encoding.UTF8.GetBytes).ToArray()));
+            Assert.True(sending.Wait(20000));
+            Assert.Equal("CmdOK", sending.Result);
         }
 
         private static string SmallGof(int ordreNr)
@@ -85,10 +88,11 @@ namespace HTServer.Tests
         }
 
         [Theory]
-        [InlineData("CmdHei", null, "KlientHandler: Klarte ikke å koble til.")]
-        [InlineData("CmdKobletil", "CmdUkjent", "KlientHandler: Ugyldig commando.CmdUkjent")]
-        [InlineData("CmdKobletil", "CmdSendPakkseddel", "KlientHandler: FERDIG_ERROR")]
-        public void TerminalErrorsAreLoggedAndStoreNothing(string first, string command, string logged)
+        [InlineData("CmdHei", null, null, "KlientHandler: Klarte ikke å koble til.")]
+        [InlineData("CmdKobletil", "CmdUkjent", null, "KlientHandler: Ugyldig commando.CmdUkjent")]
+        [InlineData("CmdKobletil", "CmdSendPakkseddel", "1000", "KlientHandler: FERDIG_ERROR")]
+        [InlineData("CmdKobletil", "CmdSendPakkseddel", "ti", "KlientHandler: FormatException")]
+        public void TerminalErrorsAreLoggedAndStoreNothing(string first, string command, string length, string logged)
         {
             string rows = service.NewRows(() =>
             {
@@ -101,10 +105,10 @@ namespace HTServer.Tests
                         Assert.Equal("CmdOK", new BinaryReader(client.GetStream()).ReadString());
                         writer.Write(command);
                     }
-                    if (command == "CmdSendPakkseddel")
+                    if (length != null)
                     {
-                        // Announces more bytes than it sends.
-                        writer.Write((Gof.Length + 10).ToString());
+                        // Announces more bytes than it sends, or no number.
+                        writer.Write(length);
                         writer.Write(Encoding.UTF8.GetBytes(Gof));
                     }
                     client.Client.Shutdown(SocketShutdown.Send);
@@ -115,7 +119,7 @@ namespace HTServer.Tests
             });
 
             Assert.Equal("", rows);
-            Assert.Contains(logged, service.Log);
+            ServiceFixture.WaitFor(() => service.Log.Contains(logged));
         }
 
         [Fact]
