@@ -40,8 +40,8 @@ namespace HTServer
         }
 
         /// <summary>
-        /// Only FileParserDataException is caught; any other failure, including from the database,
-        /// escapes the thread and leaves the file in place.
+        /// A FileParserDataException moves the file to the error directory; any other failure,
+        /// including from the database, is logged and leaves the file in place.
         /// </summary>
         public void ProcessFile()
         {
@@ -84,6 +84,10 @@ namespace HTServer
                         Settings.logger.Write("Exception ved kopiering av feilfil: " + e2.Message, Logger.LogLevelError);
                     }
                 }
+            }
+            catch (System.Exception e)
+            {
+                Settings.logger.Write("Exception ved behandling av fil: " + e.Message, Logger.LogLevelError);
             }
         }
     }

@@ -32,7 +32,7 @@ namespace HTServer
             // Lukk fil, skjekk format:
             int tries = 10;
             bool success = false;
-            // Up to 10 opens, 500 ms apart, while the file is still locked by its writer.
+            // Up to 10 opens, 500 ms apart, while the file is still locked by its writer or empty.
             while (!success && tries-- > 0)
             {
                 try
@@ -75,7 +75,9 @@ namespace HTServer
             StreamReader sr = new StreamReader(fs);
             string line = sr.ReadLine();
 
-            // Throws on an empty file, since ReadLine then returns null.
+            // An empty file is still being written: IOException lets the caller try again.
+            if (line == null)
+                throw new IOException("Filen er tom.");
             if (line.Contains("xml"))
             {
                 if (new FileParserVvsXml().CheckFormat(sr))

@@ -106,8 +106,7 @@ namespace HTServer
         }
 
         /// <summary>
-        /// Matches if either of the first two lines starts with GBAO10; a file under two lines
-        /// throws on null.
+        /// Matches if either of the first two lines starts with GBAO10.
         /// </summary>
         public bool CheckFormat(StreamReader sr)
         {
@@ -117,7 +116,7 @@ namespace HTServer
             for (int lineCount = 0; lineCount < 2; lineCount++)
             {
                 string line = sr.ReadLine();
-                if (line.StartsWith("GBAO10"))
+                if (line != null && line.StartsWith("GBAO10"))
                 {
                     found = true;
                 }

@@ -14,6 +14,7 @@ namespace HTServer.Tests
         private const string Cost = Dravaza + "CATEGORYID;LINEPROPERTYID;TRANSDATE;TXT;QTY;COSTPRICE;SALESPRICE;LEDGERSTATUSCOST;LEDGERSALESPOSTED;TRANSID;CURRENCYID;TAXITEMGROUPID;LEDGERSALESAMOUNT;DEL_ADJUSTMENT;WIPPERIOD;COSTPRICECURRENCY;CURRENCYIDCOST;VOUCHERJOURNAL;COSTAMOUNTLEDGER;EMPLID;INVESTMENTTAXAMOUNTMST;NAV_TRANSDATE;NAV_TRANS2HL;DEL_ORIGIN;TRANSSTATUS;ACTIVITYNUMBER;TRANSACTIONORIGIN;TRANSIDREF;ADJREFTRANSID;NAV_REVERSEREFJOURNALID;NAV_REVERSEMARK;NAV_REFRECID;NAV_DIFFLOCK;NAV_CONSIDERPER;NAV_TXT;NAV_HOURCOSTNOTES;NAV_HOURSCERTIFIED;DEL_REFRECID;NAV_JOURNALTRANSDATE;NAV_LEDGERJOURNALTRANSREFRECID;NAV_VENDACCOUNT";
         private const string Invoice = Dravaza + "PROJINVOICEID;TRANSID;AMOUNT;INVOICEDATE;TXT;CURRENCYID;TAXITEMGROUPID;TRANSDATE;TAXWRITECODE;TAXAMOUNT;AMOUNTMST;REFRECID;WIPPERIOD;DEL_CORRECTIVEREASON;EINVOICEACCOUNTCODE;NAV_MARK;NAV_DRAWTRANS";
         private const string NoDate = ";0001-01-01 00:00:00;";
+        private const string Tmc = "ORDRENR;KUNDENR;KUNDEREF;VARENR;TEKST;ANTALL;PRIS\n";
 
         private readonly ServiceFixture service;
 
@@ -48,6 +49,7 @@ namespace HTServer.Tests
         [InlineData("GBAO10;8001;400;;;;;REF1;;;;;;;;;250;Montering;2.5;650\nGBAO10;8001;400;;;;;REF1;;;;;;;;;1500;Rør;3;20\nGBAO10;8002;401;;;;;REF2;;;;;;;;;A12;Kran;1;900\n",
             "8001;2;400;REF1;0;346;12;\n8002;2;401;REF2;0;346;12;\n"
             + "8001;2;250;Montering;2.5;650;0;0;" + NoDate + "\n8001;1;1500;Rør;3;20;0;0;" + NoDate + "\n8002;1;A12;Kran;1;900;0;0;" + NoDate)]
+        [InlineData("GBAO10;8101;400;;;;;REF1;;;;;;;;;250;Montering;2.5;650\n", "8101;2;400;REF1;0;346;12;\n8101;2;250;Montering;2.5;650;0;0;" + NoDate)]
         [InlineData(Dravaza + "NAME;CUSTACCOUNT\n1234-AB-1;;;;;;;;Kontorbygg;500\n1235-CD;;;;;;;;Lager;501\n",
             "10001234;2;500;Kontorbygg;0;346;12;\n10001235;2;501;Lager;0;346;12;")]
         [InlineData(Dravaza + "CATEGORYID;TRANSDATE;TXT;QTY;COSTPRICE;SALESPRICE\n1234-AB;;;;;;;;ELEKTRO;05.03.2021;Kabling;7,5;400;650\n1234-AB;;;;;;;;RØR;06.03.2021;Montering;2;380;600\n",
@@ -79,6 +81,28 @@ namespace HTServer.Tests
         {
             Assert.Equal("", Import(content));
             Assert.Contains(Directory.GetFiles(service.AppFolder("Error")), f => File.ReadAllText(f) == content);
+        }
+
+        [Fact]
+        public void FileFoundEmptyIsReadOnceWrittenAndKeptWhileCordelCannotSaveIt()
+        {
+            string file = Path.Combine(service.Root, "ordre.dat");
+            File.WriteAllText(file, "");
+            new Thread(() => { Thread.Sleep(1750); File.WriteAllText(file, Tmc + "7801;200;Ref;4711;Rør;2;10\n"); }).Start();
+            Assert.Contains("7801;1;4711;Rør", service.NewRows(() => FileHandlerFactory.CreateHandlerFromFile(file).ProcessFile()));
+
+            File.WriteAllText(file, Tmc + "7802;200;Ref;4711;Rør;2;10\n");
+            Directory.Move(service.Db, service.Db + "-borte");
+            try
+            {
+                FileHandlerFactory.CreateHandlerFromFile(file).ProcessFile();
+            }
+            finally
+            {
+                Directory.Move(service.Db + "-borte", service.Db);
+            }
+            Assert.True(File.Exists(file));
+            Assert.Contains("Exception ved behandling av fil: ", service.Log);
         }
     }
 }
