@@ -14,7 +14,6 @@ namespace HTServer.Tests
         private const string Cost = Dravaza + "CATEGORYID;LINEPROPERTYID;TRANSDATE;TXT;QTY;COSTPRICE;SALESPRICE;LEDGERSTATUSCOST;LEDGERSALESPOSTED;TRANSID;CURRENCYID;TAXITEMGROUPID;LEDGERSALESAMOUNT;DEL_ADJUSTMENT;WIPPERIOD;COSTPRICECURRENCY;CURRENCYIDCOST;VOUCHERJOURNAL;COSTAMOUNTLEDGER;EMPLID;INVESTMENTTAXAMOUNTMST;NAV_TRANSDATE;NAV_TRANS2HL;DEL_ORIGIN;TRANSSTATUS;ACTIVITYNUMBER;TRANSACTIONORIGIN;TRANSIDREF;ADJREFTRANSID;NAV_REVERSEREFJOURNALID;NAV_REVERSEMARK;NAV_REFRECID;NAV_DIFFLOCK;NAV_CONSIDERPER;NAV_TXT;NAV_HOURCOSTNOTES;NAV_HOURSCERTIFIED;DEL_REFRECID;NAV_JOURNALTRANSDATE;NAV_LEDGERJOURNALTRANSREFRECID;NAV_VENDACCOUNT";
         private const string Invoice = Dravaza + "PROJINVOICEID;TRANSID;AMOUNT;INVOICEDATE;TXT;CURRENCYID;TAXITEMGROUPID;TRANSDATE;TAXWRITECODE;TAXAMOUNT;AMOUNTMST;REFRECID;WIPPERIOD;DEL_CORRECTIVEREASON;EINVOICEACCOUNTCODE;NAV_MARK;NAV_DRAWTRANS";
         private const string NoDate = ";0001-01-01 00:00:00;";
-        private const string Tmc = "ORDRENR;KUNDENR;KUNDEREF;VARENR;TEKST;ANTALL;PRIS\n";
 
         private readonly ServiceFixture service;
 
@@ -88,10 +87,10 @@ namespace HTServer.Tests
         {
             string file = Path.Combine(service.Root, "ordre.dat");
             File.WriteAllText(file, "");
-            new Thread(() => { Thread.Sleep(1750); File.WriteAllText(file, Tmc + "7801;200;Ref;4711;Rør;2;10\n"); }).Start();
+            new Thread(() => { Thread.Sleep(1750); File.WriteAllText(file, ServiceTests.Tmc + "7801;200;Ref;4711;Rør;2;10\n"); }).Start();
             Assert.Contains("7801;1;4711;Rør", service.NewRows(() => FileHandlerFactory.CreateHandlerFromFile(file).ProcessFile()));
 
-            File.WriteAllText(file, Tmc + "7802;200;Ref;4711;Rør;2;10\n");
+            File.WriteAllText(file, ServiceTests.Tmc + "7802;200;Ref;4711;Rør;2;10\n");
             Directory.Move(service.Db, service.Db + "-borte");
             try
             {

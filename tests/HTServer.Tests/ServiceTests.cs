@@ -204,7 +204,7 @@ namespace HTServer.Tests
             return ftp;
         }
 
-        private const string Tmc = "ORDRENR;KUNDENR;KUNDEREF;VARENR;TEKST;ANTALL;PRIS\n";
+        internal const string Tmc = "ORDRENR;KUNDENR;KUNDEREF;VARENR;TEKST;ANTALL;PRIS\n";
 
         [Fact]
         public void FileDroppedInTheWatchedFolderIsImportedAfterAnUnknownOne()
