@@ -52,8 +52,6 @@ namespace HTServer
 
         public void BehandleTilkobling()
         {
-            TcpClient localClient = this.klient;
-
             try
             {
                 using (BinaryReader br = new BinaryReader(this.klient.GetStream()))
@@ -127,9 +125,9 @@ namespace HTServer
             }
             finally
             {
-                if (localClient != null)
+                if (this.klient != null)
                 {
-                    ((IDisposable)localClient).Dispose();
+                    this.klient.Dispose();
                 }
             }
 
@@ -139,38 +137,36 @@ namespace HTServer
         private void Motta_Pakkseddel()
         {
             NetworkStream wr = this.klient.GetStream();
-            {
-                Settings.logger.Write("KlientHandler: Mottar data.....", Logger.LogLevelDebug);
+            Settings.logger.Write("KlientHandler: Mottar data.....", Logger.LogLevelDebug);
 
-                using (MemoryStream memStream = new MemoryStream())
+            using (MemoryStream memStream = new MemoryStream())
+            {
+
+                while (TotalBytesLest < DataLengde && stopDataOverforing == false)
+                {
+                    BytesLest = wr.Read(this.buffer, 0, Math.Min(this.buffer.Length, DataLengde - TotalBytesLest));
+                    if (BytesLest == 0)
+                    {
+                        break;
+                    }
+
+                    memStream.Write(this.buffer, 0, BytesLest);
+
+                    TotalBytesLest += BytesLest;
+
+                }
+
+                if (this.TotalBytesLest == DataLengde)
                 {
 
-                    while (TotalBytesLest < DataLengde && stopDataOverforing == false)
+                    lock (syncSaver)
                     {
-                        BytesLest = wr.Read(this.buffer, 0, Math.Min(this.buffer.Length, DataLengde - TotalBytesLest));
-                        if (BytesLest == 0)
-                        {
-                            break;
-                        }
-
-                        memStream.Write(this.buffer, 0, BytesLest);
-
-                        TotalBytesLest += BytesLest;
-
+                        SaveImportData(memStream, this.ID);
                     }
-
-                    if (this.TotalBytesLest == DataLengde)
-                    {
-
-                        lock (syncSaver)
-                        {
-                            SaveImportData(memStream, this.ID);
-                        }
-                    }
-                    else
-                    {
-                        Settings.logger.Write("KlientHandler: FERDIG_ERROR... Feil :" + BytesLest.ToString(), Logger.LogLevelDebug);
-                    }
+                }
+                else
+                {
+                    Settings.logger.Write("KlientHandler: FERDIG_ERROR... Feil :" + BytesLest.ToString(), Logger.LogLevelDebug);
                 }
             }
         }
