@@ -88,7 +88,7 @@ namespace HTServer
                         item.PostType = HtermItem.PT_VARE;
                     }
                 }
-                catch (FormatException e)
+                catch (FormatException)
                 {
                     // Referanser til andre en varenr = settes til postype felles
                     item.PostType = HtermItem.PT_VARE;
@@ -99,7 +99,7 @@ namespace HTServer
                 item.Antall = Double.Parse(fields[18], System.Globalization.CultureInfo.InvariantCulture);
                 item.Pris = Double.Parse(fields[19], System.Globalization.CultureInfo.InvariantCulture);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 throw new FileParserDataException();
             }
