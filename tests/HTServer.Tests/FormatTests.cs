@@ -91,15 +91,7 @@ namespace HTServer.Tests
             Assert.Contains("7801;1;4711;Rør", service.NewRows(() => FileHandlerFactory.CreateHandlerFromFile(file).ProcessFile()));
 
             File.WriteAllText(file, ServiceTests.Tmc + "7802;200;Ref;4711;Rør;2;10\n");
-            Directory.Move(service.Db, service.Db + "-borte");
-            try
-            {
-                FileHandlerFactory.CreateHandlerFromFile(file).ProcessFile();
-            }
-            finally
-            {
-                Directory.Move(service.Db + "-borte", service.Db);
-            }
+            service.WithoutDb(() => FileHandlerFactory.CreateHandlerFromFile(file).ProcessFile());
             Assert.True(File.Exists(file));
             Assert.Contains("Exception ved behandling av fil: ", service.Log);
         }

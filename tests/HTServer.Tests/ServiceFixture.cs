@@ -113,6 +113,22 @@ namespace HTServer.Tests
             return string.Join("\n", files.SelectMany((f, i) => Rows(f).Skip(before[i]).Select(r => i == 0 ? WithoutDate(r) : r)));
         }
 
+        /// <summary>
+        /// Runs the action while the database folder is gone, so that Cordel cannot save.
+        /// </summary>
+        public void WithoutDb(Action action)
+        {
+            Directory.Move(Db, Db + "-borte");
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Directory.Move(Db + "-borte", Db);
+            }
+        }
+
         public int NextOrdreNr()
         {
             return Rows("Ordre.txt").Select(r => int.Parse(r.Split(';')[0])).DefaultIfEmpty(0).Max() + 1;

@@ -126,18 +126,7 @@ namespace HTServer.Tests
         public void TerminalDataIsKeptInTheInFolderUntilCordelCanSaveIt()
         {
             string input = service.AppFolder("In");
-            string rows = service.NewRows(() =>
-            {
-                Directory.Move(service.Db, service.Db + "-borte");
-                try
-                {
-                    Send(SmallGof(601));
-                }
-                finally
-                {
-                    Directory.Move(service.Db + "-borte", service.Db);
-                }
-            });
+            string rows = service.NewRows(() => service.WithoutDb(() => Send(SmallGof(601))));
             Assert.Equal("", rows);
             Assert.Equal(SmallGof(601), File.ReadAllText(Directory.GetFiles(input).Single()));
 
